@@ -27,11 +27,12 @@ namespace Green.DbTools
     private const string _pMakeLog = "/makelog";
     private const string _pSilent = "/silent";
     private const string _pHelp = "/help";
+    private const string _pErrorFile = "/errorfile";
 
     #endregion
 
     private List<string> _acceptedParams = new List<string>( 
-      new string[] { _pDatabase, _pServer, _pUser, _pPassword, _pWinauth, _pSilent, _pMakeLog, _pHelp } );
+      new string[] { _pDatabase, _pServer, _pUser, _pPassword, _pWinauth, _pSilent, _pMakeLog, _pHelp, _pErrorFile } );
 
     public bool HasValues
     {
@@ -107,6 +108,27 @@ namespace Green.DbTools
       {
         return _values.ContainsKey(_pMakeLog);
       }
+    }
+
+    public string ErrorFile
+    {
+      get
+      {
+        if (_values.ContainsKey(_pErrorFile))
+          return _values[_pErrorFile];
+
+        return null;
+      }
+    }
+
+    private string _errors = string.Empty;
+
+    /// <summary>
+    /// Problems found while parsing; empty when the switches were read without trouble.
+    /// </summary>
+    public string Errors
+    {
+      get { return _errors; }
     }
 
     private Dictionary<string, string> GetParams(string[] args)

@@ -95,9 +95,9 @@ namespace Green.DbTools
       get { return _manager.GetString(Global.Settings.OperationType); }
     }
 
-    public static object ProgressIcon
+    public static Icon ProgressIcon
     {
-      get { return _manager.GetObject(Global.Settings.ProgressIcon); }
+      get { return (Icon)_manager.GetObject(Global.Settings.ProgressIcon); }
     }
 
     public static Image Banner
@@ -105,14 +105,14 @@ namespace Green.DbTools
       get { return (Image)_manager.GetObject(Global.Settings.Banner); }
     }
 
-    public static object ErrorIcon
+    public static Icon ErrorIcon
     {
-      get { return _manager.GetObject(Global.Settings.ErrorIcon); }
+      get { return (Icon)_manager.GetObject(Global.Settings.ErrorIcon); }
     }
 
-    public static object SuccessIcon
+    public static Icon SuccessIcon
     {
-      get { return _manager.GetObject(Global.Settings.SuccessIcon); }
+      get { return (Icon)_manager.GetObject(Global.Settings.SuccessIcon); }
     }
 
     public static string DataResource

@@ -89,7 +89,9 @@ namespace Green.DbTools
         private static void PublishException(string ex)
         {
             SetErrorLog();
-            if (_params.Silent)
+            // Switches that could not be parsed came from a command line, so the message goes to
+            // the trace there.
+            if ((_params == null) || _params.Silent)
             {
                 Trace.WriteLine(ex);
             }
@@ -128,7 +130,7 @@ namespace Green.DbTools
         {
             // A count above 1 means the file listener already exists, so repeated errors write to
             // the same file instead of adding another listener.
-            if ((_params.ErrorFile != null) && (Trace.Listeners.Count == 1))
+            if ((_params != null) && (_params.ErrorFile != null) && (Trace.Listeners.Count == 1))
             {
                 Trace.Listeners.Add(new TextWriterTraceListener(_params.ErrorFile));
                 Trace.AutoFlush = true;

@@ -120,7 +120,6 @@ namespace Green.TelveVik
 
       SqlCommand cmd = new SqlCommand();
       cmd.Connection = _con;
-      cmd.NotificationAutoEnlist = false;
       cmd.Connection.StatisticsEnabled = false;
 
       // A connection the caller had open is left open; only one opened here is closed at the end.
