@@ -658,6 +658,10 @@ namespace Green.DbTools
 			Program.Deploy.Password = _txtPassword.Text;
 			Program.Deploy.User = _txtUser.Text;
 			Program.Deploy.Winauth = _rbWinAuth.Checked; 
+			// Each Deploy registers again, so the handlers of an earlier Deploy are removed first.
+			Program.Deploy.Executor.Progress-=new TelveVik.ScriptExecuter.ProgressHandler(_deploy_Progress);
+			Program.Deploy.work_complete-=new RunWorkerCompletedEventHandler(_deploy_work_complete);
+			Program.Deploy.Executor.Error-=new TelveVik.ScriptExecuter.OnErrorHandler(Executor_Error);
 			Program.Deploy.Executor.Progress+=new TelveVik.ScriptExecuter.ProgressHandler(_deploy_Progress);  
 			Program.Deploy.work_complete+=new RunWorkerCompletedEventHandler(_deploy_work_complete);  
 			Program.Deploy.Executor.Error+=new TelveVik.ScriptExecuter.OnErrorHandler(Executor_Error);
