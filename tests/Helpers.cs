@@ -94,7 +94,7 @@ namespace Green.DbTools.Tests
 
     public string TempScript(string text)
     {
-      string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sql");
+      string file = Path.Combine(DataDir, Guid.NewGuid().ToString("N") + ".sql");
       File.WriteAllText(file, text);
       return file;
     }
