@@ -490,7 +490,7 @@ class Tokens
   public void Token(byte type, byte[] body)
   {
     _out.WriteByte(type);
-    if (type == 0xAD || type == 0xAA || type == 0xE3 || type == 0xAB)
+    if (type == 0xAD || type == 0xAA || type == 0xE3)
       _out.Write(BitConverter.GetBytes((ushort)body.Length));
     _out.Write(body);
   }
