@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -117,6 +118,29 @@ namespace Green.DbTools.Tests
       Assert.True(deploy.Execute(false));
       rows = list.Items.Cast<ListViewItem>().Select(i => i.Text + "|" + i.SubItems[1].Text).ToArray();
       Assert.Equal(new[] { "Initializing schema file|Done.", "Executing schema file|", "|", "Operation terminated with errors!|" }, rows);
+    }
+
+    [Fact]
+    public void The_deploy_thread_hands_its_progress_to_the_progress_windows_own_thread()
+    {
+      TestSettings.Use();
+      var main = NewMain();
+      var window = Field<frmProgress>(main, "_progress");
+      window.Show();
+      var progress = new ListViewProgress(window._lvProgress);
+      var worker = Task.WhenAll(
+        Task.Run(() => progress.AddProgress("Executing data file")),
+        Task.Run(() => ProgramAccess.Call(main, "_deploy_Progress", null, 0)));
+      // The window's thread does not pump yet, so the workers wait and nothing is painted from them.
+      Assert.False(worker.Wait(300));
+      Assert.Empty(window._lvProgress.Items);
+      Assert.Equal(0, window._progressBar.Value);
+      while (!worker.IsCompleted)
+        Application.DoEvents();
+      worker.Wait();
+      Assert.Equal("Executing data file", window._lvProgress.Items[0].Text);
+      Assert.Equal(window._progressBar.Step, window._progressBar.Value);
+      window.Close();
     }
 
     [Fact]

@@ -52,6 +52,13 @@ namespace Green.DbTools
 
     public override void AddProgress(string title)
     {
+      // Mono paints on the calling thread, so the worker hands the rows to the list's own thread.
+      if (_lv.InvokeRequired)
+      {
+        _lv.Invoke(new Action<string>(AddProgress), title);
+        return;
+      }
+
       SetLastProgressItemDone();
       _lv.Items.Add(CreateProgressItem(title, string.Empty, 0));
     }

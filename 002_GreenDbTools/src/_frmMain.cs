@@ -687,7 +687,10 @@ namespace Green.DbTools
 		/// </summary>
 		private void _deploy_Progress(object sender, int e)
 		{
-			_progress._progressBar.PerformStep();		
+			if (_progress._progressBar.InvokeRequired)
+				_progress._progressBar.Invoke(new MethodInvoker(_progress._progressBar.PerformStep));
+			else
+				_progress._progressBar.PerformStep();		
 		}
 		/// <summary>
 		/// Work Complete event
