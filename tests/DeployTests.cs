@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -61,6 +62,35 @@ namespace Green.DbTools.Tests
         Assert.Contains("Operation completed with errors!", trace.Text);
       }
       Assert.Empty(_server.Query("Rollback", "SELECT [x] FROM [Items]"));
+
+      // With no Error handler, a failing batch still rolls back and the run returns false.
+      var unhandled = new ScriptExecuter(Utils.GetConnection(_server.Server, false, SqlServerFixture.User, SqlServerFixture.Password, "Rollback"));
+      Assert.False(unhandled.ExecuteScript("INSERT INTO [Items] VALUES (4)\nGO\nINSERT INTO [Missing] VALUES (5)\nGO\n"));
+      Assert.Empty(_server.Query("Rollback", "SELECT [x] FROM [Items]"));
+    }
+
+    [Fact]
+    public void An_asynchronous_run_that_throws_ends_in_error_and_a_handler_added_again_runs_once_a_run()
+    {
+      TestSettings.Use();
+      var deploy = NewDeploy("Thrown", "", "");
+      deploy.SchemaFile = Path.Combine(_server.DataDir, "missing.sql");
+      int calls = 0;
+      var completed = new AutoResetEvent(false);
+      RunWorkerCompletedEventHandler handler = (sender, e) => { calls++; completed.Set(); };
+
+      using (var trace = new TraceCapture())
+        for (int run = 1; run <= 2; run++)
+        {
+          deploy.work_complete -= handler;
+          deploy.work_complete += handler;
+          Assert.True(deploy.Execute(true));
+          Assert.True(completed.WaitOne(30000));
+          Assert.True(deploy.EndedInError);
+          Assert.Contains("Operation completed with errors!", trace.Text);
+          Assert.DoesNotContain("All operations completed successfully.", trace.Text);
+        }
+      Assert.False(SpinWait.SpinUntil(() => calls > 2, 500));
     }
 
     [Fact]

@@ -18,6 +18,11 @@ namespace Green.DbTools.Tests
       Assert.False(p.WinAuth);
       Assert.True(p.HasValues);
       Assert.Equal(string.Empty, p.Errors);
+
+      // A value keeps its colons and spaces, after a colon or as the next argument.
+      var whole = new Params(new[] { "/password:pa:ss w", "/user", "a b:c" });
+      Assert.Equal("pa:ss w", whole.Password);
+      Assert.Equal("a b:c", whole.User);
     }
 
     [Fact]

@@ -92,40 +92,41 @@ namespace Green.DbTools
 		/// </summary>
 		public override void Compress()
 		{
-			FileStream outfile = File.OpenRead(_inFile);
-      FileStream infile = File.Create(_outFile);
-
-      // guardar la cantidad de "steps" que se dividira la comprecion
-      int buffsize = (outfile.Length < Int16.MaxValue) ?
-        (int)outfile.Length : Int16.MaxValue;
-      int bytesread = 0;
-
-      _step = 0;
-
-      // _max is the count of full buffers; a 100,000-byte file with a 32,767-byte buffer gives 3,
-      // though 4 reads are made.
-      if (buffsize > 0)
-        _max = (int)(outfile.Length / buffsize);
-
-      byte[] buffer = new byte[buffsize];
-
-      // A raw deflate stream is used, with no gzip header, so output only reads back through
-      // Uncompress, not through gzip tools.
-      using (DeflateStream deflateStream =
-             new DeflateStream(infile, CompressionMode.Compress))
+      using (FileStream outfile = File.OpenRead(_inFile))
+      using (FileStream infile = File.Create(_outFile))
       {
-        bytesread = outfile.Read(buffer, 0, buffer.Length);
+        // guardar la cantidad de "steps" que se dividira la comprecion
+        int buffsize = (outfile.Length < Int16.MaxValue) ?
+          (int)outfile.Length : Int16.MaxValue;
+        int bytesread = 0;
 
-        while (bytesread > 0)
+        _step = 0;
+
+        // _max is the count of full buffers; a 100,000-byte file with a 32,767-byte buffer gives 3,
+        // though 4 reads are made.
+        if (buffsize > 0)
+          _max = (int)(outfile.Length / buffsize);
+
+        byte[] buffer = new byte[buffsize];
+
+        // A raw deflate stream is used, with no gzip header, so output only reads back through
+        // Uncompress, not through gzip tools.
+        using (DeflateStream deflateStream =
+               new DeflateStream(infile, CompressionMode.Compress))
         {
-          deflateStream.Write(buffer, 0, bytesread);
           bytesread = outfile.Read(buffer, 0, buffer.Length);
-          OnProgress();
-        }
-      }
 
-      outfile.Close();
-      infile.Close();
+          while (bytesread > 0)
+          {
+            deflateStream.Write(buffer, 0, bytesread);
+            bytesread = outfile.Read(buffer, 0, buffer.Length);
+            OnProgress();
+          }
+        }
+
+        outfile.Close();
+        infile.Close();
+      }
 		}
 
 		/// <summary>
@@ -133,38 +134,39 @@ namespace Green.DbTools
 		/// </summary>
 		public override void Uncompress()
 		{
-			FileStream outfile = File.Create(_outFile);
-			FileStream infile = File.OpenRead(_inFile);
-
-      // The buffer is sized from the compressed length, capped at 32,767 bytes; an empty input
-      // gives a zero-length buffer and no data is read.
-      int buffsize = (infile.Length < Int16.MaxValue) ? (int)infile.Length : Int16.MaxValue;
-      int bytesread = 0;
-
-      _step = 0;
-
-      if (buffsize > 0)
-  			_max = (int)(infile.Length / buffsize);
-
-      byte[] buffer = new byte[buffsize];
-
-      // Closing the deflate stream closes infile as well, so the later Close has no further
-      // effect.
-      using (DeflateStream deflateStream =
-               new DeflateStream(infile, CompressionMode.Decompress))
+      using (FileStream outfile = File.Create(_outFile))
+      using (FileStream infile = File.OpenRead(_inFile))
       {
-        bytesread = deflateStream.Read(buffer, 0, buffer.Length);
+        // The buffer is sized from the compressed length, capped at 32,767 bytes; an empty input
+        // gives a zero-length buffer and no data is read.
+        int buffsize = (infile.Length < Int16.MaxValue) ? (int)infile.Length : Int16.MaxValue;
+        int bytesread = 0;
 
-        while (bytesread > 0)
+        _step = 0;
+
+        if (buffsize > 0)
+          _max = (int)(infile.Length / buffsize);
+
+        byte[] buffer = new byte[buffsize];
+
+        // Closing the deflate stream closes infile as well, so the later Close has no further
+        // effect.
+        using (DeflateStream deflateStream =
+                 new DeflateStream(infile, CompressionMode.Decompress))
         {
-          outfile.Write(buffer, 0, bytesread);
           bytesread = deflateStream.Read(buffer, 0, buffer.Length);
-          OnProgress();
-        }
-      }
 
-      outfile.Close();
-      infile.Close();
+          while (bytesread > 0)
+          {
+            outfile.Write(buffer, 0, bytesread);
+            bytesread = deflateStream.Read(buffer, 0, buffer.Length);
+            OnProgress();
+          }
+        }
+
+        outfile.Close();
+        infile.Close();
+      }
 		}
 	}
 }

@@ -116,7 +116,10 @@ namespace Green.DbTools
       // Returns false when the database is missing and the handler declines or cannot create it.
       if (!Exists(Database, _con))
         if (!OnDataBaseNotExists(_con))
+        {
+          _con.Close();
           return false;
+        }
 
       //execute worker 
       if (asincron)
@@ -143,6 +146,10 @@ namespace Green.DbTools
 
     private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
+      // A script run that threw on the worker ends the deploy in error.
+      if (e != null && e.Error != null)
+        _error = true;
+
       // After an abort, Abort has already reported the cancel, so no result line is added.
       if (!_executor.Abort)
       {
@@ -382,7 +389,8 @@ namespace Green.DbTools
     public event RunWorkerCompletedEventHandler work_complete
     {
       add { workers_complete += value; }
-      remove { workers_complete -= value; }
+      // Execute hands the handlers on to the worker, so a removed one leaves the worker too.
+      remove { workers_complete -= value; worker.RunWorkerCompleted -= value; }
     }
 
     private RunWorkerCompletedEventHandler workers_complete;

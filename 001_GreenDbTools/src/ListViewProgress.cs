@@ -10,9 +10,6 @@ namespace Green.DbTools
 
     public ListViewProgress(object output)
     {
-      // Cross-thread checks are switched off for every control in the process, because AddProgress
-      // and the End calls run on the BackgroundWorker thread when the deploy is asynchronous.
-      Control.CheckForIllegalCrossThreadCalls = false;
       _lv = (ListView)output;
       ConfigureListView();
     }

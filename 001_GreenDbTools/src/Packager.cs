@@ -49,28 +49,28 @@ namespace Green.DbTools
     {
       Assembly asm = Assembly.GetEntryAssembly();
       // Reads the named manifest resource from the entry assembly; a wrong name gives a null
-      // stream and the Length check throws.
-      Stream inFile = asm.GetManifestResourceStream(_inFile);
-      // OpenWrite does not truncate, so writing over a longer existing file leaves its old tail
-      // bytes after the new data.
-      FileStream outFile = File.OpenWrite(_outFile);
-
-      // Reads in chunks of at most 32,767 bytes; a smaller resource is read in one chunk the size
-      // of the resource.
-      int buffsize = (inFile.Length < Int16.MaxValue) ? (int)inFile.Length : Int16.MaxValue;
-      byte[] buffer = new byte[buffsize];
-
-      int bytesread = inFile.Read(buffer, 0, buffer.Length);
-
-      while (bytesread > 0)
+      // stream and the Length check throws. Create truncates, so no tail of an older and longer
+      // file of the same name is left after the new data.
+      using (Stream inFile = asm.GetManifestResourceStream(_inFile))
+      using (FileStream outFile = File.Create(_outFile))
       {
-        outFile.Write(buffer, 0, bytesread);
-        bytesread = inFile.Read(buffer, 0, buffer.Length);
-      }
+        // Reads in chunks of at most 32,767 bytes; a smaller resource is read in one chunk the size
+        // of the resource.
+        int buffsize = (inFile.Length < Int16.MaxValue) ? (int)inFile.Length : Int16.MaxValue;
+        byte[] buffer = new byte[buffsize];
 
-      outFile.Flush();
-      outFile.Close();
-      inFile.Close();
+        int bytesread = inFile.Read(buffer, 0, buffer.Length);
+
+        while (bytesread > 0)
+        {
+          outFile.Write(buffer, 0, bytesread);
+          bytesread = inFile.Read(buffer, 0, buffer.Length);
+        }
+
+        outFile.Flush();
+        outFile.Close();
+        inFile.Close();
+      }
     }
   }
 }

@@ -142,13 +142,13 @@ namespace Green.DbTools
         if (arg == ":") continue;
 
         string[] pair;
-        // Splits on spaces and colons, so "/server:host" gives the key and value; only the second
-        // piece is kept, so "/server:host:1433" loses ":1433".
-        pair = arg.Split(new char[] { ' ', ':' }, StringSplitOptions.RemoveEmptyEntries);
+        // Splits at the first space or colon, so "/server:host" gives the key and value, and a
+        // value such as "pa:ss w" is kept whole.
+        pair = arg.Split(new char[] { ' ', ':' }, 2, StringSplitOptions.RemoveEmptyEntries);
 
         // A key=value pair is stored before validation; unknown keys are rejected by the check
-        // below.
-        if (pair.Length > 1)
+        // below. An argument that is not a switch is the whole value of a switch given just before.
+        if (pair.Length > 1 && (lastkey.Length == 0 || arg.StartsWith("/")))
           dict[pair[0].ToLower()] = pair[1];
         else
           if (_acceptedParams.Contains(arg.ToLower()))

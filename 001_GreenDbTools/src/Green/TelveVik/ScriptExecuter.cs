@@ -122,7 +122,8 @@ namespace Green.TelveVik
       cmd.Connection = _con;
       cmd.Connection.StatisticsEnabled = false;
 
-      // A connection the caller had open is left open; only one opened here is closed at the end.
+      // A connection the caller had open is left open; only one opened here is closed, whether the
+      // run ends well or not.
       if (_con.State == System.Data.ConnectionState.Closed)
         _con.Open();
       else
@@ -157,9 +158,12 @@ namespace Green.TelveVik
         }
         catch (Exception ex)
         {
-          work_error(ex, cmd.CommandText);
+          if (work_error != null)
+            work_error(ex, cmd.CommandText);
           if (UseTransaction)
             cmd.Transaction.Rollback();
+          if (mustclose)
+            _con.Close();
           sr.Close();
           return false;
         }
@@ -170,6 +174,8 @@ namespace Green.TelveVik
         {
           if (UseTransaction)
             cmd.Transaction.Rollback();
+          if (mustclose)
+            _con.Close();
           sr.Close();
           return false;
         }
@@ -186,9 +192,12 @@ namespace Green.TelveVik
         }
         catch (Exception ex)
         {
-          work_error(ex, cmd.CommandText);
+          if (work_error != null)
+            work_error(ex, cmd.CommandText);
           if (UseTransaction)
             cmd.Transaction.Rollback();
+          if (mustclose)
+            _con.Close();
           sr.Close();
           return false;
         }
