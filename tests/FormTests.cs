@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
@@ -16,10 +18,12 @@ namespace Green.DbTools.Tests
 
     public FormTests(SqlServerFixture server) { _server = server; }
 
+    WinDeploy _deploy;
+
     _frmMain NewMain(params string[] switches)
     {
       ProgramAccess.SetParams(switches);
-      ProgramAccess.SetDeploy(new WinDeploy());
+      ProgramAccess.SetDeploy(_deploy = new WinDeploy());
       return new _frmMain(false);
     }
 
@@ -121,6 +125,59 @@ namespace Green.DbTools.Tests
     }
 
     [Fact]
+    public void A_window_deploy_closes_the_window_after_a_success_and_shows_a_script_error_in_the_error_window()
+    {
+      TestSettings.Use();
+      _server.Query("master", "CREATE DATABASE [Clicked]");
+      string[] switches = { "/server:" + _server.Server, "/user:sa", "/password:" + SqlServerFixture.Password, "/database:Clicked" };
+      var main = NewMain(switches);
+      main.Show();
+      var errors = new List<string>();
+      var bars = new List<int>();
+      var progress = Field<frmProgress>(main, "_progress");
+      var timer = new Timer { Interval = 50 };
+      timer.Tick += (sender, e) =>
+      {
+        foreach (var error in Application.OpenForms.OfType<OnError>().ToList())
+        {
+          errors.Add(error.ErrorText);
+          bars.Add(progress._progressBar.Value);
+          error.Close();
+        }
+        if (progress.Visible && progress._btnClose.Text == "Close")
+          progress._btnClose.PerformClick();
+      };
+      timer.Start();
+      string schema = _server.TempScript("CREATE TABLE [T] ([x] INTEGER)\nGO\n");
+      _deploy.SchemaFile = schema;
+      _deploy.DataFile = _server.TempScript("INSERT INTO [T] VALUES (1)\nGO\n");
+      ProgramAccess.Call(main, "Deploy", false);
+      Assert.Equal(DialogResult.OK, progress.DialogResult);
+      Assert.True(main.IsDisposed);
+      Assert.Empty(errors);
+      Assert.Equal("All operations completed successfully.", progress._lvProgress.Items.Cast<ListViewItem>().Last().Text);
+
+      // The same schema again fails, twice: each time the error window shows the message and the
+      // query while the bar of the new run stands at zero, and the window stays open.
+      main = NewMain(switches);
+      main.Show();
+      progress = Field<frmProgress>(main, "_progress");
+      _deploy.SchemaFile = schema;
+      for (int run = 1; run <= 2; run++)
+      {
+        ProgramAccess.Call(main, "Deploy", false);
+        Assert.Equal(DialogResult.Cancel, progress.DialogResult);
+      }
+      timer.Stop();
+      Assert.False(main.IsDisposed);
+      Assert.Equal(2, errors.Count);
+      Assert.All(errors, error => Assert.Contains("already exists'." + Environment.NewLine + Environment.NewLine + "CREATE TABLE [T]", error));
+      Assert.Equal(new[] { 0, 0 }, bars);
+      Assert.Equal("Operation terminated with errors!", progress._lvProgress.Items.Cast<ListViewItem>().Last().Text);
+      main.Close();
+    }
+
+    [Fact]
     public void The_deploy_thread_hands_its_progress_to_the_progress_windows_own_thread()
     {
       TestSettings.Use();
@@ -152,7 +209,21 @@ namespace Green.DbTools.Tests
       progress._progressBar.Maximum = 1000;
       progress.StartTimeEstimator();
       Assert.Equal("Time left: 2 min: 30 seconds", timeLeft.Text);
+      // A tick before the first step keeps the guess and the timer; the next one estimates from the
+      // steps done in the seconds gone by.
+      ProgramAccess.Call(progress, "_timer_Tick", null, null);
+      Assert.True(Field<Timer>(progress, "_timer").Enabled);
+      Assert.Equal("Time left: 2 min: 30 seconds", timeLeft.Text);
+      progress._progressBar.Value = 10;
+      ProgramAccess.Call(progress, "_timer_Tick", null, null);
+      Assert.Equal("Time left: 3 min: 19 seconds", timeLeft.Text);
       progress.StopTimer();
+      Assert.Equal("Time left: 0 seconds", timeLeft.Text);
+
+      // A package that counts no steps keeps its first guess as well.
+      progress._progressBar.Maximum = 0;
+      progress.StartTimeEstimator();
+      ProgramAccess.Call(progress, "_timer_Tick", null, null);
       Assert.Equal("Time left: 0 seconds", timeLeft.Text);
     }
   }

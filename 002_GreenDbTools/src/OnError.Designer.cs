@@ -17,6 +17,7 @@ namespace Green.DbTools
 
         public OnError(string caption)
         {
+            this.InitializeComponent();
             this.Text = caption;
         }
 

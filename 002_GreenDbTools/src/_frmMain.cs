@@ -465,6 +465,9 @@ namespace Green.DbTools
 				g.DrawString(line,f2, Brushes.Black,rf);
 			}
 			
+			g.Dispose();
+			f.Dispose();
+			f2.Dispose();
 			return img;
 		}
 
@@ -510,6 +513,10 @@ namespace Green.DbTools
 			{
 				_err.SetError(_cmbServer,"Can't connect to server");				
 			}
+			finally
+			{
+				conn.Close();
+			}
 		}
 		/// <summary>
 		/// Shows or hide the panel with the Sql Server Authetication fields
@@ -536,7 +543,7 @@ namespace Green.DbTools
 			name = name.Trim();
 			// Trims first, and rejects "--" separately from the pattern. IsValid applies this same
 			// check to the server name.
-			return Regex.IsMatch( name,@"^([aA-zZ\-_]+[0-9]*[aA-zZ\-_]*)+$") && !name.Contains("--");
+			return Regex.IsMatch( name,@"^[aA-zZ\-_][aA-zZ\-_0-9]*$") && !name.Contains("--");
 		}
 		/// <summary>
 		/// Validates that server name and database name are valid
@@ -645,7 +652,7 @@ namespace Green.DbTools
 
 			// Control.Visible reads false until the form is shown. When Deploy runs from the
 			// constructor, the operation type decides the source instead of _txtNew.Visible.
-			if (Program._params.HasValues)
+			if (!Visible)
 				Program.Deploy.Database = Settings.OperationType=="Deploy"
 											?_txtNew.Text
 											:_cmbDatabase.Text;
@@ -671,6 +678,14 @@ namespace Green.DbTools
 		///</summary>
 		private void Executor_Error(Exception ex, string info)
 		{
+			// Scripts run on the deploy thread, which hands the error to the progress window's own
+			// thread.
+			if (_progress.InvokeRequired)
+			{
+				_progress.Invoke(new TelveVik.ScriptExecuter.OnErrorHandler(Executor_Error), ex, info);
+				return;
+			}
+
 			Program.SetErrorLog();
 			_progress.StopTimer();
 			OnError frmError = new OnError();
@@ -706,7 +721,7 @@ namespace Green.DbTools
 			_progress._progressBar.Value=_progress._progressBar.Maximum;
 
 			_progress.StopTimer();
-			_progress.HasErrors=true;
+			_progress.HasErrors=Program.Deploy.EndedInError;
 		}
 
 		private void _cmbDatabase_SelectedIndexChanged(object sender, EventArgs e)

@@ -185,6 +185,7 @@ namespace Green.DbTools {
         public void Init()
         {
             this._lvProgress.Items.Clear();
+            this._progressBar.Value = 0;
             _secs = 1;
             _maxim = 0;
             _hasErrors = false;
@@ -244,11 +245,11 @@ namespace Green.DbTools {
 
             double time = (_maxim - pos) / speed + 1; 
 
-            // With no progress yet, speed is zero and the estimate infinite; the timer then stays
-            // off until StartTimeEstimator runs again.
-            if (double.IsInfinity(time))
+            // With no progress yet, speed is zero and the estimate infinite, or undefined when the
+            // package counts no steps; the first guess stays until a step is done.
+            if (double.IsInfinity(time) || double.IsNaN(time))
             {
-                _timer.Enabled = false;
+                _secs++;
                 return;
             }
 
