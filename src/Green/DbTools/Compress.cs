@@ -92,12 +92,12 @@ namespace Green.DbTools
 		/// </summary>
 		public override void Compress()
 		{
-      using (FileStream outfile = File.OpenRead(_inFile))
-      using (FileStream infile = File.Create(_outFile))
+      using (FileStream infile = File.OpenRead(_inFile))
+      using (FileStream outfile = File.Create(_outFile))
       {
         // guardar la cantidad de "steps" que se dividira la comprecion
-        int buffsize = (outfile.Length < Int16.MaxValue) ?
-          (int)outfile.Length : Int16.MaxValue;
+        int buffsize = (infile.Length < Int16.MaxValue) ?
+          (int)infile.Length : Int16.MaxValue;
         int bytesread = 0;
 
         _step = 0;
@@ -105,27 +105,27 @@ namespace Green.DbTools
         // _max is the count of full buffers; a 100,000-byte file with a 32,767-byte buffer gives 3,
         // though 4 reads are made.
         if (buffsize > 0)
-          _max = (int)(outfile.Length / buffsize);
+          _max = (int)(infile.Length / buffsize);
 
         byte[] buffer = new byte[buffsize];
 
         // A raw deflate stream is used, with no gzip header, so output only reads back through
         // Uncompress, not through gzip tools.
         using (DeflateStream deflateStream =
-               new DeflateStream(infile, CompressionMode.Compress))
+               new DeflateStream(outfile, CompressionMode.Compress))
         {
-          bytesread = outfile.Read(buffer, 0, buffer.Length);
+          bytesread = infile.Read(buffer, 0, buffer.Length);
 
           while (bytesread > 0)
           {
             deflateStream.Write(buffer, 0, bytesread);
-            bytesread = outfile.Read(buffer, 0, buffer.Length);
+            bytesread = infile.Read(buffer, 0, buffer.Length);
             OnProgress();
           }
         }
 
-        outfile.Close();
         infile.Close();
+        outfile.Close();
       }
 		}
 
