@@ -36,7 +36,7 @@ namespace Green.DbTools.Tests
       var main = NewMain("/server:dbhost", "/password:pw");
       main.Show();
       Application.DoEvents();
-      Assert.Equal("dbhost", Field<TextBox>(main, "_cmbServer").Text);
+      Assert.Equal("dbhost", Field<TextBox>(main, "_txtServer").Text);
       Assert.Equal("sa", Field<TextBox>(main, "_txtUser").Text);
       Assert.Equal("pw", Field<TextBox>(main, "_txtPassword").Text);
       Assert.True(Field<RadioButton>(main, "_rbSQLAuth").Checked);
@@ -66,10 +66,10 @@ namespace Green.DbTools.Tests
       var errors = Field<ErrorProvider>(main, "_err");
       Assert.True(main.IsValid());
 
-      Field<TextBox>(main, "_cmbServer").Text = "db host";
+      Field<TextBox>(main, "_txtServer").Text = "db host";
       Field<TextBox>(main, "_txtNew").Text = "Demo--x";
       Assert.False(main.IsValid());
-      Assert.Equal("Invalid server", errors.GetError(Field<TextBox>(main, "_cmbServer")));
+      Assert.Equal("Invalid server", errors.GetError(Field<TextBox>(main, "_txtServer")));
       Assert.Equal("Invalid database.", errors.GetError(Field<TextBox>(main, "_txtNew")));
 
       Assert.True(main.isValidDb(" Demo_1 "));
@@ -94,7 +94,7 @@ namespace Green.DbTools.Tests
 
       Field<TextBox>(main, "_txtPassword").Text = "wrong";
       ProgramAccess.Call(main, "cmbDatabase_dropdown", null, null);
-      Assert.Equal("Can't connect to server", Field<ErrorProvider>(main, "_err").GetError(Field<TextBox>(main, "_cmbServer")));
+      Assert.Equal("Can't connect to server", Field<ErrorProvider>(main, "_err").GetError(Field<TextBox>(main, "_txtServer")));
     }
 
     [Fact]

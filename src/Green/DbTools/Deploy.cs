@@ -98,7 +98,7 @@ namespace Green.DbTools
 
     public abstract void OnException(Exception ex);
 
-    public bool Execute(bool asincron)
+    public bool Execute(bool asynchronous)
     {
       // Connects to master first, because the target database may not exist yet.
       _con = Utils.GetConnection(_server, _winauth, _user, _password, "master");
@@ -122,7 +122,7 @@ namespace Green.DbTools
         }
 
       //execute worker 
-      if (asincron)
+      if (asynchronous)
       {
         // The caller's handler is attached only now, so it runs after the internal completion
         // handler that reports the result.

@@ -69,9 +69,9 @@ namespace Green.DbTools
                 {
                     Deploy.Execute(false);
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
-                    PublishException(exception2.Message);
+                    PublishException(exception.Message);
                 }
                 // The run waits for a key only in non-silent console mode.
                 if ((Settings.Mode == "Console") && !_params.Silent)

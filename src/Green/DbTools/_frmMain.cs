@@ -30,7 +30,7 @@ namespace Green.DbTools
 		private System.Windows.Forms.RadioButton _rbSQLAuth;
 		private System.Windows.Forms.RadioButton _rbWinAuth;
 		private System.Windows.Forms.Label label1;
-		private System.Windows.Forms.TextBox _cmbServer;
+		private System.Windows.Forms.TextBox _txtServer;
 		private System.Windows.Forms.LinkLabel _lnkData;
 		private System.Windows.Forms.ComboBox _cmbDatabase;
 		private System.Windows.Forms.Label label7;
@@ -84,7 +84,7 @@ namespace Green.DbTools
 			this._rbSQLAuth = new System.Windows.Forms.RadioButton();
 			this._rbWinAuth = new System.Windows.Forms.RadioButton();
 			this.label1 = new System.Windows.Forms.Label();
-			this._cmbServer = new System.Windows.Forms.TextBox();
+			this._txtServer = new System.Windows.Forms.TextBox();
 			this._lnkData = new System.Windows.Forms.LinkLabel();
 			this._lnkSite = new System.Windows.Forms.LinkLabel();
 			this._cmbDatabase = new System.Windows.Forms.ComboBox();
@@ -239,13 +239,13 @@ namespace Green.DbTools
 			this.label1.TabIndex = 23;
 			this.label1.Text = "Server";
 			// 
-			// _cmbServer
+			// _txtServer
 			// 
-			this._cmbServer.Location = new System.Drawing.Point(195, 156);
-			this._cmbServer.Name = "_cmbServer";
-			this._cmbServer.Size = new System.Drawing.Size(172, 20);
-			this._cmbServer.TabIndex = 22;
-			this._cmbServer.Text = "localhost";
+			this._txtServer.Location = new System.Drawing.Point(195, 156);
+			this._txtServer.Name = "_txtServer";
+			this._txtServer.Size = new System.Drawing.Size(172, 20);
+			this._txtServer.TabIndex = 22;
+			this._txtServer.Text = "localhost";
 			// 
 			// _lnkData
 			// 
@@ -256,7 +256,7 @@ namespace Green.DbTools
 			this._lnkData.TabIndex = 29;
 			this._lnkData.TabStop = true;
 			this._lnkData.Text = "Edit Data Script";
-			this._lnkData.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel1_LinkClicked);
+			this._lnkData.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.lnkData_LinkClicked);
 			// 
 			// _lnkSite
 			// 
@@ -268,7 +268,7 @@ namespace Green.DbTools
 			this._lnkSite.TabIndex = 34;
 			this._lnkSite.TabStop = true;
 			this._lnkSite.Text = "www.product-site.example";
-			this._lnkSite.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel4_LinkClicked);
+			this._lnkSite.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.lnkSite_LinkClicked);
 			// 
 			// _cmbDatabase
 			// 
@@ -343,7 +343,7 @@ namespace Green.DbTools
 			this.Controls.Add(this._rbSQLAuth);
 			this.Controls.Add(this._rbWinAuth);
 			this.Controls.Add(this.label1);
-			this.Controls.Add(this._cmbServer);
+			this.Controls.Add(this._txtServer);
 			this.Controls.Add(this.label10);
 			this.Controls.Add(this._lnkSchema);
 			this.Controls.Add(this._pnlControl);
@@ -393,7 +393,7 @@ namespace Green.DbTools
 			_txtPassword.Text = (Program._params.Password != null) ? Program._params.Password : Settings.DefaultPassword;
 			
 			// A blank or whitespace-only DefaultServer falls back to "localhost".
-			_cmbServer.Text = (Program._params.Server != null) 
+			_txtServer.Text = (Program._params.Server != null) 
 					? Program._params.Server 
 					: (Settings.DefaultServer.Trim().Length > 0 
 						? Settings.DefaultServer 
@@ -473,7 +473,7 @@ namespace Green.DbTools
 
 		
 		
-		private void linkLabel4_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
+		private void lnkSite_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
 		{
 			System.Diagnostics.Process.Start(Global.Settings.SiteUrl);
 		}
@@ -483,7 +483,7 @@ namespace Green.DbTools
 		private void cmbDatabase_dropdown(object sender, System.EventArgs e)
 		{			
 			System.Data.SqlClient.SqlConnection conn = 
-					Utils.GetConnection(_cmbServer.Text,_rbWinAuth.Checked,
+					Utils.GetConnection(_txtServer.Text,_rbWinAuth.Checked,
 										_txtUser.Text,_txtPassword.Text,
 											"master");
 			try
@@ -511,7 +511,7 @@ namespace Green.DbTools
 			}
 			catch
 			{
-				_err.SetError(_cmbServer,"Can't connect to server");				
+				_err.SetError(_txtServer,"Can't connect to server");				
 			}
 			finally
 			{
@@ -554,9 +554,9 @@ namespace Green.DbTools
 			_err.Clear();
 			bool ret = true;
 			
-			if (!isValidDb(_cmbServer.Text))
+			if (!isValidDb(_txtServer.Text))
 			{
-				_err.SetError(_cmbServer,"Invalid server");				
+				_err.SetError(_txtServer,"Invalid server");				
 				ret=false;
 			}						
 			
@@ -592,7 +592,7 @@ namespace Green.DbTools
 			}
 		}
 
-		private void linkLabel1_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
+		private void lnkData_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
 		{			
 			try
 			{				
@@ -661,7 +661,7 @@ namespace Green.DbTools
 											?_txtNew.Text
 											:_cmbDatabase.Text;
 
-			Program.Deploy.Server = _cmbServer.Text;
+			Program.Deploy.Server = _txtServer.Text;
 			Program.Deploy.Password = _txtPassword.Text;
 			Program.Deploy.User = _txtUser.Text;
 			Program.Deploy.Winauth = _rbWinAuth.Checked; 
