@@ -52,8 +52,7 @@ namespace Green.DbTools
       // A 10-second connect timeout makes an unreachable server fail quickly at the first Open.
       sb.ConnectTimeout = 10;
 
-      SqlConnection con = new SqlConnection(sb.ConnectionString);
-      return con;
+      return new SqlConnection(sb.ConnectionString);
     }
 
 	}

@@ -689,7 +689,7 @@ namespace Green.DbTools
 			Program.SetErrorLog();
 			_progress.StopTimer();
 			OnError frmError = new OnError();
-			frmError.ErrorIcon=(Icon)Settings.ErrorIcon;
+			frmError.ErrorIcon=Settings.ErrorIcon;
 			frmError.ErrorText = ex.Message+Environment.NewLine+Environment.NewLine+info;
 			Trace.WriteLine(frmError.ErrorText);
 			frmError.ShowDialog();		

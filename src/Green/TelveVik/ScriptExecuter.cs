@@ -90,20 +90,17 @@ namespace Green.TelveVik
 
     public bool ExecuteScript()
     {
-      StreamReader sr = new StreamReader(_scriptFile);
-      return ExecuteScript(sr);
+      return ExecuteScript(new StreamReader(_scriptFile));
     }
 
     public bool ExecuteScript(string script)
     {
-      StringReader sr = new StringReader(script);
-      return ExecuteScript(sr);
+      return ExecuteScript(new StringReader(script));
     }
 
     public bool ExecuteScript(Stream script)
     {
-      StreamReader sr = new StreamReader(script);
-      return ExecuteScript(sr);
+      return ExecuteScript(new StreamReader(script));
     }
 
     /// <summary>
@@ -115,7 +112,6 @@ namespace Green.TelveVik
       _currentStep = 0;
       StringBuilder sb = new StringBuilder();
       string buffer = string.Empty;
-      int iteration = 0;
       bool mustclose = true;
 
       SqlCommand cmd = new SqlCommand();
@@ -153,7 +149,6 @@ namespace Green.TelveVik
         try
         {
           cmd.ExecuteNonQuery();
-          iteration++;
           OnProgress();
         }
         catch (Exception ex)
@@ -188,7 +183,6 @@ namespace Green.TelveVik
         {
           cmd.CommandText = sb.ToString();
           cmd.ExecuteNonQuery();
-          iteration++;
         }
         catch (Exception ex)
         {
