@@ -57,9 +57,9 @@ namespace Green.DbTools
             base.SuspendLayout();
             this._btnOk.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             this._btnOk.DialogResult = DialogResult.Cancel;
-            this._btnOk.Location = new Point(0x1b6, 300);
+            this._btnOk.Location = new Point(438, 300);
             this._btnOk.Name = "_btnOk";
-            this._btnOk.Size = new Size(0x4b, 0x17);
+            this._btnOk.Size = new Size(75, 23);
             this._btnOk.TabIndex = 0;
             this._btnOk.Text = "Ok";
             this._btnOk.UseVisualStyleBackColor = true;
@@ -69,13 +69,13 @@ namespace Green.DbTools
             this._display.Multiline = true;
             this._display.Name = "_display";
             this._display.ReadOnly = true;
-            this._display.Size = new Size(0x20e, 0x127);
+            this._display.Size = new Size(526, 295);
             this._display.TabIndex = 1;
             base.AcceptButton = this._btnOk;
             base.AutoScaleDimensions = new SizeF(6f, 13f);
             base.AutoScaleMode = AutoScaleMode.Font;
             base.CancelButton = this._btnOk;
-            base.ClientSize = new Size(0x20d, 0x14f);
+            base.ClientSize = new Size(525, 335);
             base.Controls.Add(this._display);
             base.Controls.Add(this._btnOk);
             base.MinimizeBox = false;

@@ -19,8 +19,7 @@ namespace Green.DbTools
       public static string BannerText = "BannerText";
       public static string Namespace = "Green.DbTools";
       /// <summary>
-      /// TempExeFolder is not used by the shown code; Deploy and its temp directory use
-      /// Settings.TempFolder.
+      /// TempExeFolder is not used; Deploy and its temp directory use Settings.TempFolder.
       /// </summary>
       public static string TempExeFolder = @"\TelveVikExeTempFolder";
       public static string resSettings = "Green.DbTools.settings";
